@@ -455,6 +455,8 @@ class Workshop : Form
     {
         // Add fully responsive rows and accessibility controls beside the original movie workflow.
         movieRoot = root; root.Parent.Controls.Remove(root);
+        // Each child gets its cell in the order it was added, so GetControlFromPosition finds it on Mono too.
+        for(int i=0;i<root.Controls.Count;i++)root.SetCellPosition(root.Controls[i],new TableLayoutPanelCellPosition(0,i));
         scroll = new Panel{Dock=DockStyle.Fill, AutoScroll=true}; Controls.Add(scroll); scroll.Controls.Add(root);
         accessibilityBar = new FlowLayoutPanel{Dock=DockStyle.Top,Height=48,Padding=new Padding(18,4,0,4),WrapContents=false}; Controls.Add(accessibilityBar); accessibilityBar.SendToBack();
         // The filter is application-wide, so it is removed when the form closes to keep it from
