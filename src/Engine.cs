@@ -24,7 +24,7 @@ static class Engine
     public static string Find(string name, params string[] candidates)
     {
         string home=AppDomain.CurrentDomain.BaseDirectory;
-        IEnumerable<string> path=(Environment.GetEnvironmentVariable("PATH")??"").Split(Path.PathSeparator).Select(p=>p.Trim('"')).Where(p=>p.Length>0&&p.IndexOfAny(Path.GetInvalidPathChars())<0).Select(p=>Path.Combine(p,name));
+        IEnumerable<string> path=(Environment.GetEnvironmentVariable("PATH")??"").Split(Path.PathSeparator).Select(p=>p.Trim('"')).Where(p=>p.Length>0).Select(p=>Path.Combine(p,name));
         return candidates.Concat(new[]{Path.Combine(home,"tools",name),Path.Combine(home,name)}).Concat(path).FirstOrDefault(File.Exists)??name;
     }
     /// <summary>

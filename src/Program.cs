@@ -8,7 +8,6 @@ static class Program
     {
         // "--assets FOLDER" writes DiscWorkshop.png and DiscWorkshop.ico (the exe's icon) and exits.
         if(args.Length==2 && args[0]=="--assets"){Branding.WriteAssets(args[1]);return;}
-        Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run(new Workshop());
+        Application.EnableVisualStyles();Application.Run(new Workshop());
     }
 }

@@ -93,7 +93,7 @@ public class CreateTests
             Assert.Equal(new[] { "Add the movie's video files first.", "Choose an absolute output folder." }, Harness.Messages);
             Harness.Field<TextBox>(workshop, "destination").Text = output;
             System.Threading.Tasks.Task run = (System.Threading.Tasks.Task)Harness.Call(workshop, "Create");
-            while (!Harness.Field<Label>(workshop, "status").Text.StartsWith("Converting clip")) Harness.Pump(50);
+            for (int i = 0; i < 1200 && !Harness.Field<Label>(workshop, "status").Text.StartsWith("Converting clip"); i++) Harness.Pump(50);
             Harness.Field<Button>(workshop, "cancel").PerformClick(); Harness.Wait(run, 60);
             Assert.StartsWith("Cancelled", Harness.Field<Label>(workshop, "status").Text);
             Assert.False(Harness.Field<bool>(workshop, "busy")); Assert.Equal("Create Video CDs", Harness.Field<Button>(workshop, "create").Text);
