@@ -35,9 +35,9 @@ static class Harness
     /// A clip from lavfi: a small test picture with a tone; the picture is black where the black
     /// expression of t is non-zero and the sound silent where the quiet one is.
     /// </summary>
-    public static string Movie(string folder, string name, double seconds, string black = "0", string quiet = "0", int fps = 25)
+    public static string Movie(string folder, string name, double seconds, string black = "0", string quiet = "0")
     {
-        string graph = "testsrc=s=160x120:r=" + fps + ":d=" + Engine.Number(seconds) + "[v];color=black:s=160x120:r=" + fps + "[b];[v][b]overlay=enable='" + black + "':shortest=1[out0];sine=f=440:d=" + Engine.Number(seconds) + ",volume=volume=0:enable='" + quiet + "'[out1]";
+        string graph = "testsrc=s=160x120:r=25:d=" + Engine.Number(seconds) + "[v];color=black:s=160x120:r=25[b];[v][b]overlay=enable='" + black + "':shortest=1[out0];sine=f=440:d=" + Engine.Number(seconds) + ",volume=volume=0:enable='" + quiet + "'[out1]";
         Engine.Run(Ffmpeg, new[] { "-hide_banner", "-nostdin", "-y", "-f", "lavfi", "-i", graph, "-c:v", "mpeg2video", "-q:v", "4", "-c:a", "mp2", name }, folder, CancellationToken.None, s => { });
         return Path.Combine(folder, name);
     }
