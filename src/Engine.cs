@@ -87,7 +87,6 @@ static class Engine
         static string Clock(int s) { return (s/3600).ToString("00")+":"+(s/60%60).ToString("00")+":"+(s%60).ToString("00"); }
     }
 
-    static string FrameRate(bool pal, EncodingOptions encoding) { return encoding!=null?encoding.FrameRate:(pal?"25":"30000/1001"); }
     /// <summary>
     /// The format's own arguments. After -target only the stream-specific forms of the rate
     /// options win, and -s / -r keep a custom picture from being scaled back to the standard one.
@@ -106,10 +105,10 @@ static class Engine
     /// </summary>
     public static string[] ConvertArgs(string input, string output, bool pal, bool tone, int track, bool anamorphic, int rate, bool compact, string format, EncodingOptions encoding)
     {
-        int width=encoding!=null?encoding.Width:(format=="SVCD"?480:352),height=encoding!=null?encoding.Height:(format=="SVCD"?(pal?576:480):(pal?288:240)),frame=(int)Math.Round(height*(anamorphic?16/9.0:4/3.0)/2)*2;
+        EncodingOptions picture=encoding??EncodingOptions.Defaults(pal,format);int frame=(int)Math.Round(picture.Height*(anamorphic?16/9.0:4/3.0)/2)*2;
         string chain=(tone?"zscale=t=linear:npl=100,format=gbrpf32le,zscale=p=bt709,tonemap=hable:desat=0,zscale=t=bt709:m=bt709:r=tv,format=yuv420p,":"")
-            +"scale=trunc(iw*sar/2)*2:ih,setsar=1,scale="+frame+":"+height+":force_original_aspect_ratio=decrease:force_divisible_by=2,pad="+frame+":"+height+":(ow-iw)/2:(oh-ih)/2,scale="+width+":"+height
-            +",fps="+FrameRate(pal,encoding)+",setdar="+(encoding!=null?encoding.Aspect:"4:3").Replace(':','/');
+            +"scale=trunc(iw*sar/2)*2:ih,setsar=1,scale="+frame+":"+picture.Height+":force_original_aspect_ratio=decrease:force_divisible_by=2,pad="+frame+":"+picture.Height+":(ow-iw)/2:(oh-ih)/2,scale="+picture.Width+":"+picture.Height
+            +",fps="+picture.FrameRate+",setdar="+picture.Aspect.Replace(':','/');
         return new[]{"-hide_banner","-nostdin","-y","-i",input,"-map","0:v:0","-map","0:a:"+track,"-vf",chain}.Concat(FormatArgs(format,pal,rate,encoding)).Concat(new[]{output}).ToArray();
     }
     /// <summary>
@@ -118,7 +117,8 @@ static class Engine
     /// </summary>
     public static string[] LosslessArgs(string[] args, bool pal, EncodingOptions encoding)
     {
-        return args.Take(Array.IndexOf(args,"-target")).Concat(new[]{"-c:v","ffv1","-pix_fmt","yuv420p","-r",FrameRate(pal,encoding),"-c:a","pcm_s16le","-ar",(encoding!=null?encoding.SampleRate:44100).ToString(),"-ac",(encoding!=null?encoding.Channels:2).ToString(),args[args.Length-1]}).ToArray();
+        EncodingOptions target=encoding??EncodingOptions.Defaults(pal,"VCD");
+        return args.Take(Array.IndexOf(args,"-target")).Concat(new[]{"-c:v","ffv1","-pix_fmt","yuv420p","-r",target.FrameRate,"-c:a","pcm_s16le","-ar",target.SampleRate.ToString(),"-ac",target.Channels.ToString(),args[args.Length-1]}).ToArray();
     }
     /// <summary>
     /// A text track (embedded or an external file) becomes subtitle-NNN.ass in the job folder, a
@@ -133,8 +133,8 @@ static class Engine
     }
     public static string[] WithSubtitles(string[] args, SubtitleChoice subtitle, string prepared)
     {
-        List<string> result=args.ToList();int chain=result.IndexOf("-vf");
         if(subtitle==null || !subtitle.Enabled)return args;
+        List<string> result=args.ToList();int chain=result.IndexOf("-vf");
         if(prepared!=null)result[chain+1]="subtitles="+prepared+","+result[chain+1];
         else if(subtitle.Stream>=0 && subtitle.Bitmap){result[chain]="-filter_complex";result[chain+1]="[0:v:0][0:s:"+subtitle.Stream+"]overlay,"+result[chain+1]+"[v]";result[result.IndexOf("0:v:0")]="[v]";}
         return result.ToArray();
