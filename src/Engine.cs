@@ -89,14 +89,15 @@ static class Engine
 
     /// <summary>
     /// The format's own arguments. After -target only the stream-specific forms of the rate
-    /// options win, and -s / -r keep a custom picture from being scaled back to the standard one.
+    /// options and the plain -g win, and -s / -r keep a custom picture from being scaled back to
+    /// the standard one.
     /// </summary>
     static string[] FormatArgs(string format, bool pal, int rate, EncodingOptions encoding)
     {
         List<string> args=new List<string>{"-target",(pal?"pal-":"ntsc-")+(format=="SVCD"?"svcd":"vcd")};
         if(format!="VCD")args.AddRange(new[]{"-b:v",rate+"k"});
         if(format=="XVCD")args.AddRange(new[]{"-minrate:v",rate+"k","-maxrate:v",rate+"k"});
-        if(encoding!=null)args.AddRange(new[]{"-s",encoding.Width+"x"+encoding.Height,"-r",encoding.FrameRate,"-g:v",encoding.Gop.ToString(),"-b:a",encoding.AudioRate+"k","-ar",encoding.SampleRate.ToString(),"-ac",encoding.Channels.ToString()});
+        if(encoding!=null)args.AddRange(new[]{"-s",encoding.Width+"x"+encoding.Height,"-r",encoding.FrameRate,"-g",encoding.Gop.ToString(),"-b:a",encoding.AudioRate+"k","-ar",encoding.SampleRate.ToString(),"-ac",encoding.Channels.ToString()});
         return args.ToArray();
     }
     /// <summary>

@@ -82,6 +82,8 @@ public class ReencodeTests
             string job = Harness.Create(workshop);
             string[] streams = Probe(Path.Combine(job, "disc-001.mpg"), "stream=codec_name,width,height,display_aspect_ratio,r_frame_rate,sample_rate,channels");
             foreach (string value in new[] { "codec_name=mpeg2video", "width=320", "height=240", "display_aspect_ratio=16:9", "r_frame_rate=25/1", "sample_rate=48000", "channels=1" }) Assert.Contains(value, streams);
+            int[] intra = Probe(Path.Combine(job, "disc-001.mpg"), "frame=pict_type").Select((type, i) => type == "pict_type=I" ? i : -1).Where(i => i >= 0).ToArray();
+            Assert.Equal(new[] { 12 }, intra.Zip(intra.Skip(1), (a, b) => b - a).Distinct());
             Assert.Contains("Custom encoding: 320x240, 25 fps, 16:9, audio 128 kb/s / 48000 Hz / 1 channel(s), GOP 12.", File.ReadAllText(Path.Combine(job, "DISC-PLAN.txt")));
             Assert.True(File.Exists(Path.Combine(job, "disc-001.cue")));
         }
