@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -23,6 +25,33 @@ public class ToolTests
         {
             CheckBox lowVision = Harness.Field<CheckBox>(again, "lowVision");
             Assert.True(lowVision.Checked); lowVision.Checked = false;
+        }
+    }
+
+    [Fact]
+    public void AssetsWriteA256PngAndTheIconInSevenSizes()
+    {
+        string folder = Harness.Folder("assets"), png = Path.Combine(folder, "DiscWorkshop.png"), ico = Path.Combine(folder, "DiscWorkshop.ico");
+        typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--assets", folder } });
+        Assert.True(File.Exists(png) && File.Exists(ico));
+        using (System.Drawing.Image image = System.Drawing.Image.FromFile(png)) Assert.Equal(new System.Drawing.Size(256, 256), image.Size);
+        byte[] icon = File.ReadAllBytes(ico);
+        Assert.Equal(new byte[] { 0, 0, 1, 0, 7, 0 }, icon.Take(6));
+        Assert.Equal(new[] { 16, 24, 32, 48, 64, 128, 0 }.SelectMany(size => new[] { size, size }), Enumerable.Range(0, 7).SelectMany(i => new[] { (int)icon[6 + 16 * i], icon[7 + 16 * i] }));
+    }
+
+    [Fact]
+    public void MoveDownMoveUpAndRemoveKeepTheSourceOrderAndSelection()
+    {
+        using (Workshop workshop = Harness.Open(Harness.Folder("out"), "a.mkv", "b.mkv", "c.mkv"))
+        {
+            ListBox sources = Harness.Field<ListBox>(workshop, "sources");
+            sources.SelectedIndex = 2; Harness.Call(workshop, "MoveClip", 1);
+            Assert.Equal(new[] { "a.mkv", "b.mkv", "c.mkv" }, sources.Items.Cast<string>()); Assert.Equal(2, sources.SelectedIndex);
+            Harness.Call(workshop, "MoveClip", -1);
+            Assert.Equal(new[] { "a.mkv", "c.mkv", "b.mkv" }, sources.Items.Cast<string>()); Assert.Equal(1, sources.SelectedIndex);
+            Harness.Field<FlowLayoutPanel>(workshop, "actions").Controls.Cast<Button>().Single(button => button.Text == "Remove").PerformClick();
+            Assert.Equal(new[] { "a.mkv", "b.mkv" }, sources.Items.Cast<string>()); Assert.Equal(-1, sources.SelectedIndex);
         }
     }
 
