@@ -565,18 +565,18 @@ class Workshop : Form
     async Task ScanSubtitles() {
         if(busy)return;if(sources.Items.Count!=1){MessageBox.Show("Choose one assembled movie file to scan its subtitle tracks.");return;}
         // ffprobe is found beside whatever ffmpeg path is currently entered.
-        string input=sources.Items[0].ToString(); string probe=Engine.Find("ffprobe.exe",Path.Combine(Path.GetDirectoryName(ff.Text),"ffprobe.exe")); busy=true; LockMovieInputs(true);
+        string input=sources.Items[0].ToString(); busy=true; LockMovieInputs(true);
         // The "none" entry is always put back first, and resetting the selection to it means a
         // rescan never burns a track silently.
-        try { List<SubtitleChoice> found=await Task.Run(()=>Engine.SubtitleTracks(probe,input,CancellationToken.None)); subtitleTracks.Items.Clear(); subtitleTracks.Items.Add(new SubtitleChoice()); foreach(SubtitleChoice c in found)subtitleTracks.Items.Add(c); subtitleTracks.SelectedIndex=0; subtitleSource=input; status.Text=found.Count+" subtitle track(s) found. Choose a track to burn into the picture."; }
+        try { string probe=Engine.Find("ffprobe.exe",Path.Combine(Path.GetDirectoryName(ff.Text),"ffprobe.exe")); List<SubtitleChoice> found=await Task.Run(()=>Engine.SubtitleTracks(probe,input,CancellationToken.None)); subtitleTracks.Items.Clear(); subtitleTracks.Items.Add(new SubtitleChoice()); foreach(SubtitleChoice c in found)subtitleTracks.Items.Add(c); subtitleTracks.SelectedIndex=0; subtitleSource=input; status.Text=found.Count+" subtitle track(s) found. Choose a track to burn into the picture."; }
         catch(Exception ex){MessageBox.Show(ex.Message,"Subtitle scan");}
         finally { busy=false; LockMovieInputs(false); }
     }
     async Task EditBreaks() {
         if(busy)return;string[] inputs=sources.Items.Cast<string>().ToArray();if(inputs.Length==0){MessageBox.Show("Add movie files first.");return;}
-        string encoder=ff.Text;string probe=Engine.Find("ffprobe.exe",Path.Combine(Path.GetDirectoryName(encoder),"ffprobe.exe"));
+        string encoder=ff.Text;
         busy=true;LockMovieInputs(true);
-        try {
+        try { string probe=Engine.Find("ffprobe.exe",Path.Combine(Path.GetDirectoryName(encoder),"ffprobe.exe"));
             // Each probe runs in the clip's own folder with its output discarded. The scan cannot
             // be cancelled.
             double[] durations=await Task.Run(()=>inputs.Select(p=>Engine.Duration(probe,p,Path.GetDirectoryName(p),CancellationToken.None,delegate(string s){})).ToArray());

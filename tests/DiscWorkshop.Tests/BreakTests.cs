@@ -37,6 +37,8 @@ public class BreakTests
             Assert.Equal(2, Directory.GetFiles(job, "disc-*.mpg").Length);
             Harness.Field<ListBox>(workshop, "sources").Items.RemoveAt(1); Harness.Messages.Clear(); Harness.Create(workshop);
             Assert.Equal(new[] { "Choose disc breaks for the current source files first." }, Harness.Messages);
+            Harness.Field<TextBox>(workshop, "ff").Text = ""; Harness.Messages.Clear(); Harness.Wait((Task)Harness.Call(workshop, "EditBreaks"));
+            Assert.Single(Harness.Messages);
         }
     }
 

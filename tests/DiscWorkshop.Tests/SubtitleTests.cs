@@ -44,6 +44,8 @@ public class SubtitleTests
             Harness.Create(workshop); Harness.Wait((Task)Harness.Call(workshop, "ScanSubtitles"));
             Harness.Field<ListBox>(workshop, "sources").Items.RemoveAt(0); Harness.Create(workshop);
             Assert.Equal(new[] { "For subtitle burning, select one assembled movie file so caption times and track selection stay aligned.", "Choose one assembled movie file to scan its subtitle tracks.", "Scan subtitle tracks for the current movie first." }, Harness.Messages);
+            Harness.Field<TextBox>(workshop, "ff").Text = ""; Harness.Messages.Clear(); Harness.Wait((Task)Harness.Call(workshop, "ScanSubtitles"));
+            Assert.Single(Harness.Messages);
         }
     }
 
