@@ -4,17 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Drawing;
-using System.Runtime.InteropServices;
-using System.Runtime;
-using System.Runtime.Versioning;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Security.Principal;
-using System.Media;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
 using System.Windows.Forms;
 
 internal sealed class BreakEditor : Form
