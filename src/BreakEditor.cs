@@ -136,10 +136,10 @@ internal sealed class BreakEditor : Form
         list.SelectedIndexChanged += (s, e) => { if (list.SelectedItem != null) { position.Value = (double)list.SelectedItem; Seek(); } };
         // The syncing flag stops the two controls from echoing into each other. The scrub range of
         // 1000000 steps maps onto the whole movie; for a 7200 s movie one step is 0.0072 s.
-        scrub.ValueChanged += (s, e) => { if (syncing) return; syncing = true; position.Value = total * scrub.Value / 1000000; syncing = false; Seek(); };
+        scrub.ValueChanged += (s, e) => { if (syncing) return; syncing = true; position.Value = total * scrub.Value / scrub.Maximum; syncing = false; Seek(); };
         // Values past the end are clamped back to the total first. Setting the value again
         // re-enters this handler, and that inner call does the scrub update and the seek.
-        position.ValueChanged += (s, e) => { if (syncing) return; if (position.Value > total) position.Value = total; syncing = true; scrub.Value = Math.Min(scrub.Maximum, (int)(position.Value / total * 1000000)); syncing = false; Seek(); };
+        position.ValueChanged += (s, e) => { if (syncing) return; if (position.Value > total) position.Value = total; syncing = true; scrub.Value = Math.Min(scrub.Maximum, (int)(position.Value / total * scrub.Maximum)); syncing = false; Seek(); };
         Shown += async (s, e) => await RenderFrame();
         playback = new PreviewPlayback(ff, picture);
         playbackTick.Interval = 80;
@@ -241,7 +241,7 @@ internal sealed class BreakEditor : Form
     {
         syncing = true;
         position.Value = Math.Min(total, playback.Position);
-        scrub.Value = Math.Min(scrub.Maximum, (int)(position.Value / total * 1000000));
+        scrub.Value = Math.Min(scrub.Maximum, (int)(position.Value / total * scrub.Maximum));
         syncing = false;
         timeDisplay.Text = MovieTimeInput.Stamp(position.Value) + " / " + MovieTimeInput.Stamp(total);
     }
@@ -292,7 +292,7 @@ internal sealed class BreakEditor : Form
             {
                 syncing = true;
                 position.Value = Math.Min(total, clipStart + target + decodedPts);
-                scrub.Value = Math.Min(scrub.Maximum, (int)(position.Value / total * 1000000));
+                scrub.Value = Math.Min(scrub.Maximum, (int)(position.Value / total * scrub.Maximum));
                 syncing = false;
                 timeDisplay.Text = MovieTimeInput.Stamp(position.Value) + " / " + MovieTimeInput.Stamp(total);
             }

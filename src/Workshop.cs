@@ -83,7 +83,7 @@ class Workshop : Form
             Margin = new Padding(5, 10, 0, 0),BackColor=System.Drawing.Color.FromArgb(22,128,61),ForeColor=System.Drawing.Color.White,FlatStyle=FlatStyle.Flat,UseVisualStyleBackColor=false};
         donate.FlatAppearance.BorderSize=0; donate.FlatAppearance.MouseOverBackColor=System.Drawing.Color.FromArgb(21,108,53);
         donate.FlatAppearance.MouseDownBackColor=System.Drawing.Color.FromArgb(16,88,43); header.Controls.Add(donate,3,0);
-        ContextMenuStrip donationMenu = Branding.CreateDonationMenu(this, null);
+        ContextMenuStrip donationMenu = Branding.CreateDonationMenu(this);
         donate.Click += delegate { donationMenu.Show(donate, new System.Drawing.Point(0, donate.Height)); };
 
         TableLayoutPanel sourceBox = new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3};
@@ -559,7 +559,7 @@ class Workshop : Form
         movieRoot.RowStyles[3].Height=lowVision.Checked?110:84;movieRoot.RowStyles[4].Height=lowVision.Checked?75:55;movieRoot.RowStyles[6].Height=lowVision.Checked?160:110;TableLayoutPanel completed=(TableLayoutPanel)movieRoot.GetControlFromPosition(0,6);completed.ColumnStyles[1].Width=lowVision.Checked?300:240;movieRoot.RowStyles[7].SizeType=SizeType.Absolute;movieRoot.RowStyles[7].Height=180;movieRoot.RowStyles[8].Height=lowVision.Checked?110:85;
         // Root height is the sum of its absolute rows plus its 22-pixel padding on both sides,
         // which lets the outer panel scroll.
-        movieRoot.Height=(int)movieRoot.RowStyles.Cast<RowStyle>().Sum(r=>r.Height)+44;
+        movieRoot.Height=(int)movieRoot.RowStyles.Cast<RowStyle>().Sum(r=>r.Height)+movieRoot.Padding.Vertical;
     }
     async Task ScanSubtitles() {
         if(busy)return;if(sources.Items.Count!=1){MessageBox.Show("Choose one assembled movie file to scan its subtitle tracks.");return;}
