@@ -69,7 +69,8 @@ internal sealed class EncodingDialog : Form
     /// be in range.
     /// </summary>
     private void Add(Control rows,string label,int value,int min,int max,int step){NumericUpDown input=new NumericUpDown{Minimum=min,Maximum=max,Value=value,Increment=step,Width=135,AccessibleName=label};numbers.Add(label,input);Row(rows,label,input);}
-    private void Row(Control rows,string label,Control input){FlowLayoutPanel row=new FlowLayoutPanel{AutoSize=true,Margin=new Padding(0,5,0,5)};row.Controls.Add(new Label{Text=label,Width=350,AutoSize=false,Height=40});row.Controls.Add(input);rows.Controls.Add(row);}    private void Style(Control parent){foreach(Control c in parent.Controls){c.BackColor=Color.Black;c.ForeColor=c is Button?Color.Yellow:Color.White;if(c is Button)((Button)c).FlatStyle=FlatStyle.Flat;Style(c);}}
+    private void Row(Control rows,string label,Control input){FlowLayoutPanel row=new FlowLayoutPanel{AutoSize=true,Margin=new Padding(0,5,0,5)};row.Controls.Add(new Label{Text=label,Width=350,AutoSize=false,Height=40});row.Controls.Add(input);rows.Controls.Add(row);}
+    private void Style(Control parent){foreach(Control c in parent.Controls){c.BackColor=Color.Black;c.ForeColor=c is Button?Color.Yellow:Color.White;if(c is Button)((Button)c).FlatStyle=FlatStyle.Flat;Style(c);}}
 }
 
 public sealed class DonationArrow : Control

@@ -452,7 +452,7 @@ class Workshop : Form
     }
     void SetupMovieOptions(TableLayoutPanel root)
     {
-        // Add fully responsive rows and accessibility controls beside the original movie workflow.
+        // Moves the main table into a scrolling panel, adds the accessibility bar and turns the options into wrapping rows.
         movieRoot = root; root.Parent.Controls.Remove(root);
         // Each child gets its cell in the order it was added, so GetControlFromPosition finds it on Mono too.
         for(int i=0;i<root.Controls.Count;i++)root.SetCellPosition(root.Controls[i],new TableLayoutPanelCellPosition(0,i));
